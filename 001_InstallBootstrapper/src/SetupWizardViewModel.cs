@@ -10,46 +10,19 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Csc.Controls;
-using Csc.Controls.Controls;
-using Csc.Controls.Helpers;
-using Csc.Converters;
-using Csc.Exceptions.Setup;
 using Csc.Forms;
 using Csc.Infrastructure.Bindings;
 using Csc.Infrastructure.Bindings.Commands;
 using Csc.Infrastructure.Setup;
-using Csc.Infrastructure.Setup.EmergencyCommunications;
-using Csc.Infrastructure.Setup.Exceptions;
-using Csc.Infrastructure.Setup.Tags;
 using Csc.Infrastructure.Utililities;
 using Csc.Infrastructure.Validation;
-using Csc.InterfaceSecurity;
 using Csc.Localization;
-using Csc.Network;
-using Csc.OdbcSecurity;
 using Csc.Properties;
-using Csc.Resources;
-using Csc.SDK.Setup;
-using Csc.SDK.Setup.Exceptions;
-using Csc.Security;
-using Csc.UserAccounts;
-using Csc.Utililities;
-using Csc.Views;
 using Csc.Views.Wizards;
-using Csc.WinProcess;
-using Csc.WinProcess.WinMutex;
 using Install.Bootstrapper.SetupWizard;
 using Install.Tests;
-using Install.Tests.VersionTags;
-using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-using DevExpress.XtraTreeList;
-using ExitCodes = Csc.Exceptions.Setup.ExitCodes;
-using MessageBox = System.Windows.Forms.MessageBox;
 using Platform = Csc.Infrastructure.Setup.Platform;
-using ProductEdition = Csc.Infrastructure.Setup.ProductEdition;
-using ResultAction = Csc.Exceptions.Setup.ResultAction;
-using Csc.Infrastructure.Media;
 using static Install.Bootstrapper.Properties.Resources;
 namespace Install.Bootstrapper
 {
@@ -153,7 +126,7 @@ namespace Install.Bootstrapper
 
             // A non-x86 package cannot run on a 32-bit OS. The method returns before any flow is
             // chosen from the command line, so UnableToInstall is final at this point.
-            if (_ba.GetPlatform() != Platform.x86 && !Environment.Is64BitOperatingSystem)
+            if (_ba.GetPlatform() != Platform.X86 && !Environment.Is64BitOperatingSystem)
             {
                 ErrorCaption = SetupWizardViewModel_MessageCaption_InstallationCannotContinue;
                 ErrorMessage = SetupWizardViewModel_Message_IncompatiblePlatform.ToUi();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 using Csc.Infrastructure;
 using Csc.Infrastructure.Installation;
 using Csc.Infrastructure.Services;
@@ -86,13 +85,13 @@ namespace Install.VMSPackage
         protected override void OnCompleted(int status)
         {
             // Each check returns early; the application is launched only after a successful
-            // install of the Modify phase that is not an uninstall and not silent.
+            // install of the Apply phase that is not an uninstall and not silent.
             if (status != (int)ErrorStatus.Success) return;
             // INSTALLMODE is read as a numeric engine variable and must exist, or the indexer
             // lookup fails here.
             if ((int)Engine.NumericVariables["INSTALLMODE"] != (int)InstallMode.Install) return;
             if (Command.Action == LaunchAction.Uninstall) return;
-            if (CompletedPhase != Phase.Modify) return;
+            if (CompletedPhase != Phase.Apply) return;
             // With no UI shown, nobody is present to use the launched application, so nothing is
             // started.
             if (Command.Display == Display.None) return;

@@ -1,7 +1,4 @@
-using System.Net.NetworkInformation;
-using Csc.Infrastructure.Utililities;
 using Install.Bootstrapper;
-using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
 namespace Install.VMSPackage
 {

@@ -1,0 +1,4 @@
+using Install.VMSPackage;
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+
+[assembly: BootstrapperApplication(typeof(VMSBootstrapperApplication))]

@@ -1,0 +1,7 @@
+namespace Csc.Infrastructure.Installation
+{
+    public enum ErrorStatus
+    {
+        Success = 0
+    }
+}

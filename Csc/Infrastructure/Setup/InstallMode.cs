@@ -1,0 +1,8 @@
+namespace Csc.Infrastructure.Setup
+{
+    public enum InstallMode
+    {
+        Install,
+        TakeOver
+    }
+}
