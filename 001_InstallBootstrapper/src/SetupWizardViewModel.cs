@@ -1102,9 +1102,10 @@ namespace Install.Bootstrapper
 			{
 				Phase = e.Phase;
 
-                // The engine status is stored as the exit code first. The Detect checks below may
-                // overwrite it with a more specific code.
-                Status = (MsiExitCode)e.Status;
+                // The engine status is stored as the exit code first, unless the run already ended
+                // with its own code. The Detect checks below may overwrite it with a more specific code.
+                if (WizardFlow != WizardFlow.UnableToInstall)
+                    Status = (MsiExitCode)e.Status;
 
                 switch (e.Phase)
                 {
