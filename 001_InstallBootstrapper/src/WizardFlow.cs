@@ -5,6 +5,10 @@ namespace Install.Bootstrapper
     /// </summary>
     public enum WizardFlow
     {
+        /// <summary>
+        /// No flow chosen yet.
+        /// </summary>
+        None,
         Install,
         ExistingDataInstall,
         Upgrade,
