@@ -8,11 +8,13 @@ using System.Reflection;
 using System.Resources;
 using System.ServiceModel;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using Csc.Infrastructure.Services;
 using Csc.Infrastructure.Setup;
 using Csc.Infrastructure.Utililities;
 using Csc.Localization;
+using Install.Bootstrapper.SetupWizard;
 using Install.Tests;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
@@ -350,9 +352,19 @@ namespace Install.Bootstrapper
             OnInitialize();
             Packages = LoadPackages();
 
-            var model = InitializeModel();
-            model.IsAutoForward = Command.Display != Display.Full;
+            var model = Command.Display == Display.None ? RunSilently() : RunWithWindow();
+            var status = (int)model.Status;
+            OnCompleted(status);
+            Engine.Quit(status);
+        }
 
+        /// <summary>
+        /// With no window, the engine's callbacks run the wizard on the engine's thread.
+        /// </summary>
+        private SetupWizardViewModel RunSilently()
+        {
+            var model = InitializeModel();
+            model.IsAutoForward = true;
             using (var closed = new ManualResetEventSlim())
             {
                 model.Closed += (sender, e) => closed.Set();
@@ -360,9 +372,25 @@ namespace Install.Bootstrapper
                 closed.Wait();
             }
 
-            var status = (int)model.Status;
-            OnCompleted(status);
-            Engine.Quit(status);
+            return model;
+        }
+
+        /// <summary>
+        /// The wizard lives on this thread, which the engine's callbacks are sent to, and the window's message loop
+        /// waits for it to close.
+        /// </summary>
+        private SetupWizardViewModel RunWithWindow()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var model = InitializeModel();
+            model.IsAutoForward = Command.Display == Display.Passive;
+            using (var form = new SetupWizardForm(model))
+            {
+                Engine.Detect();
+                Application.Run(form);
+            }
+
+            return model;
         }
 
         private void AnswerCancel(ResultEventArgs args)
