@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Burn;
 using Install.Bootstrapper;
 using Install.VMSPackage;
@@ -102,6 +104,16 @@ namespace Install.Tests.Unit
 
         protected override SetupWizardViewModel InitializeModel()
         {
+            // Mono's WindowsFormsSynchronizationContext sends through one control, made on the first UI thread of
+            // the process; each run here has a UI thread of its own, as each run of the program has.
+            if (SynchronizationContext.Current is WindowsFormsSynchronizationContext)
+            {
+                var control = new Control();
+                control.CreateControl();
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)
+                                                          .SetValue(null, control);
+            }
+
             return Model = base.InitializeModel();
         }
     }

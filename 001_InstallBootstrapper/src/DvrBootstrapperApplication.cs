@@ -169,14 +169,18 @@ namespace Install.Bootstrapper
         }
 
         /// <summary>
-        /// Reloads, for the current UI culture, the strings that <see cref="LocalizationExtensions.ToUi"/> resolves.
+        /// Reloads, for the current UI culture, the strings that <see cref="LocalizationExtensions.ToUi"/> resolves:
+        /// those of the assemblies from this one down to the package's, the package's winning.
         /// </summary>
         public void RefreshStrings()
         {
+            var assemblies = new List<Assembly>();
+            for (var type = GetType(); type != typeof(BootstrapperApplication); type = type.BaseType)
+                assemblies.Insert(0, type.Assembly);
+
             LocalizationExtensions.LoadStrings(
                 CultureInfo.CurrentUICulture,
-                new[] { typeof(DvrBootstrapperApplication).Assembly, GetType().Assembly }
-                    .Distinct()
+                assemblies.Distinct()
                     .SelectMany(a => a.GetManifestResourceNames()
                                       .Where(x => x.EndsWith(".resources"))
                                       .Select(x => new ResourceManager(x.Substring(0, x.Length - ".resources".Length), a)))

@@ -1,0 +1,178 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Install.Bootstrapper;
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using Microsoft.Win32;
+using Xunit;
+using static Install.Bootstrapper.SetupWizard.SetupWizardStepViewKind;
+
+namespace Install.Tests.Unit
+{
+    public class WizardWindowTests : System.IDisposable
+    {
+        public WizardWindowTests()
+        {
+            Setup.Reset();
+        }
+
+        public void Dispose()
+        {
+            Setup.Reset();
+        }
+
+        [Fact]
+        public void FullInstallGoesThroughEveryPage()
+        {
+            var wizard = new Wizard();
+            wizard.Show(InstallWelcome);
+            wizard.Click("Next");
+
+            wizard.Show(LicenseAgreement);
+            Assert.False(wizard.IsEnabled("Next"));
+            wizard.Click("Accept");
+            wizard.Click("Next");
+
+            wizard.Show(DestinationFolder);
+            wizard.On(() => wizard.Find("InstallFolder").Text = "/tmp/vms-wizard");
+            wizard.Click("Next");
+
+            wizard.Show(ComponentSelection);
+            Assert.Equal("VMS Client", wizard.On(() => wizard.Find("VMS_Core").Text));
+            wizard.Click("VMS_Core");
+            Assert.False(wizard.IsEnabled("Next"));
+            wizard.Click("VMS_Core");
+            wizard.Click("Next");
+
+            wizard.Show(Installing);
+            wizard.Show(Completed);
+            wizard.Click("Cancel");
+
+            Assert.Equal(0, wizard.Setup.WaitForExit());
+            Assert.Equal("/tmp/vms-wizard", wizard.Setup["INSTALLFOLDER"]);
+            Assert.True(File.Exists(Setup.RegistrationFile));
+        }
+
+        [Fact]
+        public void CancelBeforeInstallingQuitsAndWhileInstallingShowsTheError()
+        {
+            var wizard = new Wizard();
+            wizard.Show(InstallWelcome);
+            wizard.Click("Cancel");
+            Assert.Equal(1602, wizard.Setup.WaitForExit());
+
+            wizard = new Wizard();
+            wizard.Show(InstallWelcome);
+            wizard.Click("Next");
+            wizard.Click("Accept");
+            wizard.Click("Next");
+            wizard.Click("Next");
+            wizard.Click("Next");
+            Wizard.WaitFor(() => wizard.Application.CurrentPhase == Phase.Apply);
+            wizard.Click("Cancel");
+
+            wizard.Show(AnotherVersionDetected);
+            wizard.Click("Cancel");
+            Assert.Equal(unchecked((int)0x80070642), wizard.Setup.WaitForExit());
+            Assert.False(File.Exists(Setup.RegistrationFile));
+        }
+
+        [Fact]
+        public void HelpIsEnabledOnlyWithTheHelpFileBesideTheApplication()
+        {
+            var wizard = new Wizard();
+            wizard.Show(InstallWelcome);
+            Assert.False(wizard.IsEnabled("Help"));
+            wizard.Click("Cancel");
+            wizard.Setup.WaitForExit();
+
+            var help = Path.Combine(Path.GetDirectoryName(typeof(DvrBootstrapperApplication).Assembly.Location), "Help.pdf");
+            File.WriteAllText(help, "");
+            try
+            {
+                wizard = new Wizard();
+                wizard.Show(InstallWelcome);
+                Assert.True(wizard.IsEnabled("Help"));
+                wizard.Click("Cancel");
+                wizard.Setup.WaitForExit();
+            }
+            finally
+            {
+                File.Delete(help);
+            }
+        }
+
+        [Fact]
+        public void InstalledBundleShowsModifyAndUninstallAndNewerVersionShowsTheError()
+        {
+            Assert.Equal(0, Setup.Start("/quiet").WaitForExit());
+
+            var wizard = new Wizard();
+            wizard.Show(ModifyWelcome);
+            Assert.Equal(WizardFlow.Modify, wizard.Application.Model.WizardFlow);
+            wizard.Click("Cancel");
+            Assert.Equal(1602, wizard.Setup.WaitForExit());
+
+            wizard = new Wizard("/uninstall");
+            wizard.Show(ModifyWelcome);
+            wizard.Click("Next");
+            wizard.Show(UninstallCompleted);
+            wizard.Click("Cancel");
+            Assert.Equal(0, wizard.Setup.WaitForExit());
+            Assert.False(File.Exists(Setup.RegistrationFile));
+
+            using (var key = Registry.CurrentUser.CreateSubKey(Setup.PackageKey))
+            {
+                key.SetValue("Id", "VMSPackage");
+                key.SetValue("Version", "9.0.0.0");
+                key.SetValue("Edition", "Standard");
+                key.SetValue("PackageType", "Client");
+            }
+
+            wizard = new Wizard();
+            wizard.Show(AnotherVersionDetected);
+            Assert.Equal("A newer version of the product is already installed.", wizard.On(() => wizard.Find("ErrorMessage").Text));
+            wizard.Click("Cancel");
+            Assert.Equal(1638, wizard.Setup.WaitForExit());
+        }
+
+        [Fact]
+        public void PassiveInstallRunsToTheEndAndLaunchesTheProgram()
+        {
+            var marker = Path.Combine(Path.GetTempPath(), "vms-launched");
+            var target = Path.Combine(Path.GetTempPath(), "vms-launch.sh");
+            File.Delete(marker);
+            File.WriteAllText(target, "#!/bin/sh\ntouch " + marker + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + target).WaitForExit();
+
+            Assert.Equal(0, Setup.Start(new ObservedVmsApplication(), "/passive", "LaunchTarget=" + target).WaitForExit());
+            Wizard.WaitFor(() => File.Exists(marker));
+        }
+
+        [Fact]
+        public void FilesInUseAnswerGoesBackToTheEngineAndRetryRetriesOnceWithoutAsking()
+        {
+            var wizard = new Wizard();
+            wizard.Show(InstallWelcome);
+            var engine = (IBootstrapperApplication)wizard.Application;
+
+            var answer = Task.Run(() => engine.OnExecuteFilesInUse("VMSPackage", 2, new[] { "42", "vms.exe" }));
+            Wizard.WaitFor(() => System.Windows.Forms.Application.OpenForms.Count > 1);
+            var dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().Last();
+            Assert.Contains("vms.exe (Process Id: 42)", wizard.On(() => string.Join(" ", All(dialog).Select(x => x.Text))));
+            wizard.Click(All(dialog).OfType<Button>().Single(x => x.Text == "Retry"));
+            Assert.Equal(Result.Retry, answer.Result);
+            Assert.Equal(Result.Retry, Task.Run(() => engine.OnExecuteFilesInUse("VMSPackage", 2, new[] { "42", "vms.exe" })).Result);
+
+            wizard.Click("Cancel");
+            wizard.Setup.WaitForExit();
+        }
+
+        private static IEnumerable<Control> All(Control control)
+        {
+            return control.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+        }
+    }
+}
