@@ -152,22 +152,37 @@ namespace Install.Tests.Unit
         }
 
         [Fact]
-        public void FilesInUseAnswerGoesBackToTheEngineAndRetryRetriesOnceWithoutAsking()
+        public void PromptsHandTheAnswersBackToTheEngine()
         {
             var wizard = new Wizard();
             wizard.Show(InstallWelcome);
             var engine = (IBootstrapperApplication)wizard.Application;
 
-            var answer = Task.Run(() => engine.OnExecuteFilesInUse("VMSPackage", 2, new[] { "42", "vms.exe" }));
-            Wizard.WaitFor(() => System.Windows.Forms.Application.OpenForms.Count > 1);
-            var dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().Last();
-            Assert.Contains("vms.exe (Process Id: 42)", wizard.On(() => string.Join(" ", All(dialog).Select(x => x.Text))));
-            wizard.Click(All(dialog).OfType<Button>().Single(x => x.Text == "Retry"));
-            Assert.Equal(Result.Retry, answer.Result);
+            var filesInUse = Task.Run(() => engine.OnExecuteFilesInUse("VMSPackage", 2, new[] { "42", "vms.exe" }));
+            Assert.Contains("vms.exe (Process Id: 42)", Answer(wizard, "Retry"));
+            Assert.Equal(Result.Retry, filesInUse.Result);
             Assert.Equal(Result.Retry, Task.Run(() => engine.OnExecuteFilesInUse("VMSPackage", 2, new[] { "42", "vms.exe" })).Result);
+
+            var restart = Task.Run(() => engine.OnApplyComplete(0, ApplyRestart.RestartRequired));
+            Answer(wizard, "Restart now");
+            Answer(wizard, "OK");
+            Assert.Equal(Result.Restart, restart.Result);
 
             wizard.Click("Cancel");
             wizard.Setup.WaitForExit();
+        }
+
+        /// <summary>
+        /// Waits for a dialog over the wizard, presses its button with the given text and gives the dialog's texts.
+        /// </summary>
+        private static string Answer(Wizard wizard, string button)
+        {
+            Form dialog = null;
+            Wizard.WaitFor(() => (dialog = wizard.On(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(x => x != wizard.Form && x.Visible))) != null);
+            var texts = wizard.On(() => string.Join(" ", All(dialog).Select(x => x.Text)));
+            wizard.Click(wizard.On(() => All(dialog).OfType<Button>().Single(x => x.Text == button)));
+            Wizard.WaitFor(() => wizard.On(() => !dialog.Visible));
+            return texts;
         }
 
         private static IEnumerable<Control> All(Control control)

@@ -236,9 +236,20 @@ namespace Install.Bootstrapper
             base.OnApplyBegin(args);
         }
 
+        /// <summary>
+        /// When the machine has to be restarted, asks whether to restart now and answers the engine so.
+        /// </summary>
         protected override void OnApplyComplete(ApplyCompleteEventArgs args)
         {
             CompletedPhase = Phase.Apply;
+            if (args.Restart == ApplyRestart.RestartRequired)
+            {
+                var restart = new RestartRequiredEventArgs();
+                OnRestartRequired(restart);
+                if (restart.Restart)
+                    args.Result = Result.Restart;
+            }
+
             base.OnApplyComplete(args);
         }
 
