@@ -42,11 +42,12 @@ namespace Install.Tests.Unit
             Assert.Equal(setup["ProgramFilesFolder"] + "/Custom", setup["INSTALLFOLDER"]);
 
             Setup.Reset();
+            var longFolder = "/opt/" + new string('v', 200);
             using (var key = Registry.CurrentUser.CreateSubKey(Setup.PackageKey))
-                key.SetValue("InstallFolder", "/opt/vms");
+                key.SetValue("InstallFolder", longFolder);
             setup = Setup.Start("/quiet", "INSTALLFOLDER=/elsewhere");
             Assert.Equal(0, setup.WaitForExit());
-            Assert.Equal("/opt/vms", setup["INSTALLFOLDER"]);
+            Assert.Equal(longFolder, setup["INSTALLFOLDER"]);
         }
 
         [Fact]
