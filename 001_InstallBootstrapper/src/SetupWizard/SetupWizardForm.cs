@@ -89,6 +89,16 @@ namespace Install.Bootstrapper.SetupWizard
             AddLabel(page, text).Font = new Font(DefaultFont, style);
         }
 
+        /// <summary>
+        /// A label that shows the text again on every refresh.
+        /// </summary>
+        private Label AddLabel(Control page, Func<string> text)
+        {
+            var label = AddLabel(page, (string)null);
+            _pageRefreshers.Add(() => label.Text = text());
+            return label;
+        }
+
         private void AddCheckBox(Control page, string name, string text, Func<bool> get, Action<bool> set)
         {
             var box = new CheckBox { Name = name, Text = text, AutoSize = true };
@@ -146,15 +156,13 @@ namespace Install.Bootstrapper.SetupWizard
                     break;
 
                 case SetupWizardStepViewKind.ExistingLicenseDetected:
-                    var licenseInformation = AddLabel(page, null);
-                    _pageRefreshers.Add(() => licenseInformation.Text = _model.ExistingLicenseInformation);
+                    AddLabel(page, () => _model.ExistingLicenseInformation);
                     AddCheckBox(page, "IgnoreExistingLicense", Resources.SetupWizardForm_IgnoreExistingLicense,
                                 () => _model.IgnoreExistingLicense, x => _model.IgnoreExistingLicense = x);
                     break;
 
                 case SetupWizardStepViewKind.ExistingConfigurationaDetected:
-                    var configurationInformation = AddLabel(page, null);
-                    _pageRefreshers.Add(() => configurationInformation.Text = _model.ExistingConfigurationInformation);
+                    AddLabel(page, () => _model.ExistingConfigurationInformation);
                     AddCheckBox(page, "IgnoreExistingConfiguration", Resources.SetupWizardForm_IgnoreExistingConfiguration,
                                 () => _model.IgnoreExistingConfiguration, x => _model.IgnoreExistingConfiguration = x);
                     break;
@@ -175,12 +183,8 @@ namespace Install.Bootstrapper.SetupWizard
                                 _model.InstallFolder = dialog.SelectedPath;
                     };
                     page.Controls.AddRange(new Control[] { folder, browse });
-                    var bytesRequired = AddLabel(page, null);
-                    _pageRefreshers.Add(() =>
-                    {
-                        folder.Text = _model.InstallFolder;
-                        bytesRequired.Text = string.Format(Resources.SetupWizardForm_BytesRequired_Format, _model.BytesRequired / (1024 * 1024));
-                    });
+                    _pageRefreshers.Add(() => folder.Text = _model.InstallFolder);
+                    AddLabel(page, () => string.Format(Resources.SetupWizardForm_BytesRequired_Format, _model.BytesRequired / (1024 * 1024)));
                     break;
 
                 case SetupWizardStepViewKind.ComponentSelection:
@@ -201,21 +205,15 @@ namespace Install.Bootstrapper.SetupWizard
 
                 case SetupWizardStepViewKind.Installing:
                 case SetupWizardStepViewKind.Uninstalling:
-                    var message = AddLabel(page, null);
+                    AddLabel(page, () => _model.ProgressMessage);
                     var progress = new ProgressBar { Name = "Progress", Width = 500 };
                     page.Controls.Add(progress);
-                    _pageRefreshers.Add(() =>
-                    {
-                        message.Text = _model.ProgressMessage;
-                        progress.Value = _model.ProgressPercentage;
-                    });
+                    _pageRefreshers.Add(() => progress.Value = _model.ProgressPercentage);
                     break;
 
                 case SetupWizardStepViewKind.AnotherVersionDetected:
                     AddLabel(page, _model.ErrorHeader, FontStyle.Bold);
-                    var error = AddLabel(page, null);
-                    error.Name = "ErrorMessage";
-                    _pageRefreshers.Add(() => error.Text = _model.ErrorMessage);
+                    AddLabel(page, () => _model.ErrorMessage).Name = "ErrorMessage";
                     break;
             }
         }
