@@ -77,6 +77,20 @@ namespace Install.Tests.Unit
             return setup;
         }
 
+        /// <summary>
+        /// Records in the registry, as an earlier install of the package does, that the package is installed.
+        /// </summary>
+        public static void RecordInstalledPackage(string version, string edition, string packageType)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(PackageKey))
+            {
+                key.SetValue("Id", "VMSPackage");
+                key.SetValue("Version", version);
+                key.SetValue("Edition", edition);
+                key.SetValue("PackageType", packageType);
+            }
+        }
+
         public static void Reset()
         {
             File.Delete(RegistrationFile);

@@ -128,14 +128,7 @@ namespace Install.Tests.Unit
 
         private static Tuple<ObservedVmsApplication, int> RunOverInstalled(string version, string edition, string packageType)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(Setup.PackageKey))
-            {
-                key.SetValue("Id", "VMSPackage");
-                key.SetValue("Version", version);
-                key.SetValue("Edition", edition);
-                key.SetValue("PackageType", packageType);
-            }
-
+            Setup.RecordInstalledPackage(version, edition, packageType);
             var application = new ObservedVmsApplication();
             return Tuple.Create(application, Setup.Start(application, "/quiet").WaitForExit());
         }

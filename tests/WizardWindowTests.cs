@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Install.Bootstrapper;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-using Microsoft.Win32;
 using Xunit;
 using static Install.Bootstrapper.SetupWizard.SetupWizardStepViewKind;
 
@@ -123,13 +122,7 @@ namespace Install.Tests.Unit
             Assert.Equal(0, wizard.Setup.WaitForExit());
             Assert.False(File.Exists(Setup.RegistrationFile));
 
-            using (var key = Registry.CurrentUser.CreateSubKey(Setup.PackageKey))
-            {
-                key.SetValue("Id", "VMSPackage");
-                key.SetValue("Version", "9.0.0.0");
-                key.SetValue("Edition", "Standard");
-                key.SetValue("PackageType", "Client");
-            }
+            Setup.RecordInstalledPackage("9.0.0.0", "Standard", "Client");
 
             wizard = new Wizard();
             wizard.Show(AnotherVersionDetected);
