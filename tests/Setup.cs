@@ -112,14 +112,16 @@ namespace Install.Tests.Unit
     /// <summary>
     /// The VMS front end, with the wizard it builds kept for the tests to read.
     /// </summary>
-    public class ObservedVmsApplication : VMSBootstrapperApplication
+    public class ObservedVmsApplication : VMSBootstrapperApplication, IObservedApplication
     {
         public SetupWizardViewModel Model { get; private set; }
 
-        protected override SetupWizardViewModel InitializeModel()
+        /// <summary>
+        /// Mono's WindowsFormsSynchronizationContext sends through one control, made on the first UI thread of the
+        /// process; each run here has a UI thread of its own, as each run of the program has.
+        /// </summary>
+        public static void SendThroughThisThread()
         {
-            // Mono's WindowsFormsSynchronizationContext sends through one control, made on the first UI thread of
-            // the process; each run here has a UI thread of its own, as each run of the program has.
             if (SynchronizationContext.Current is WindowsFormsSynchronizationContext)
             {
                 var control = new Control();
@@ -127,8 +129,20 @@ namespace Install.Tests.Unit
                 typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)
                                                           .SetValue(null, control);
             }
+        }
 
+        protected override SetupWizardViewModel InitializeModel()
+        {
+            SendThroughThisThread();
             return Model = base.InitializeModel();
         }
+    }
+
+    /// <summary>
+    /// A front end that keeps the wizard it builds.
+    /// </summary>
+    public interface IObservedApplication
+    {
+        SetupWizardViewModel Model { get; }
     }
 }

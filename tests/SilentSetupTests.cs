@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Csc.Infrastructure.Setup;
 using Install.Bootstrapper;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Microsoft.Win32;
@@ -137,11 +138,16 @@ namespace Install.Tests.Unit
     /// <summary>
     /// A package front end that keeps the base's choices and can name the package's tests.
     /// </summary>
-    public class PackageApplication : DvrBootstrapperApplication
+    public class PackageApplication : DvrBootstrapperApplication, IObservedApplication
     {
         public SetupWizardViewModel Model { get; private set; }
 
         public Type PackageTests { get; set; }
+
+        /// <summary>
+        /// The license and configuration that the package's own detection would hand in.
+        /// </summary>
+        public ExistingData DetectedData { get; set; }
 
         protected override string PackageId
         {
@@ -153,10 +159,12 @@ namespace Install.Tests.Unit
             base.OnInitialize();
             if (PackageTests != null)
                 KnownPackageTests = new Dictionary<string, Type> { { PackageId, PackageTests } };
+            ExistingData = DetectedData;
         }
 
         protected override SetupWizardViewModel InitializeModel()
         {
+            ObservedVmsApplication.SendThroughThisThread();
             return Model = new PackageWizard(this);
         }
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Install.Bootstrapper;
 using Install.Bootstrapper.SetupWizard;
 using Xunit;
 
@@ -15,14 +16,24 @@ namespace Install.Tests.Unit
     public class Wizard
     {
         public Wizard(params string[] args)
+            : this(new ObservedVmsApplication(), args)
+        {
+        }
+
+        public Wizard(DvrBootstrapperApplication application, params string[] args)
         {
             var earlier = OpenForms.ToList();
-            Application = new ObservedVmsApplication();
+            Application = application;
             Setup = Setup.Start(Application, args);
             WaitFor(() => (Form = OpenForms.Except(earlier).FirstOrDefault()) != null && Form.IsHandleCreated);
         }
 
-        public ObservedVmsApplication Application { get; private set; }
+        public DvrBootstrapperApplication Application { get; private set; }
+
+        public SetupWizardViewModel Model
+        {
+            get { return ((IObservedApplication)Application).Model; }
+        }
 
         public Setup Setup { get; private set; }
 
@@ -35,7 +46,7 @@ namespace Install.Tests.Unit
 
         public SetupWizardStepViewKind Page
         {
-            get { return On(() => ((SetupWizardStep)Application.Model.CurrentStep).ViewKind); }
+            get { return On(() => ((SetupWizardStep)Model.CurrentStep).ViewKind); }
         }
 
         public static void WaitFor(Func<bool> condition)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Csc.Infrastructure.Setup;
 using Install.Bootstrapper;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Xunit;
@@ -27,6 +28,7 @@ namespace Install.Tests.Unit
         {
             var wizard = new Wizard();
             wizard.Show(InstallWelcome);
+            Assert.Equal("English", wizard.On(() => wizard.Find("InstallLocale").Text));
             wizard.Click("Next");
 
             wizard.Show(LicenseAgreement);
@@ -52,6 +54,47 @@ namespace Install.Tests.Unit
             Assert.Equal(0, wizard.Setup.WaitForExit());
             Assert.Equal("/tmp/vms-wizard", wizard.Setup["INSTALLFOLDER"]);
             Assert.True(File.Exists(Setup.RegistrationFile));
+        }
+
+        [Fact]
+        public void ExistingDataPagesCarryTheirCaptionsAndTheIgnoredConfigurationIsWritten()
+        {
+            var application = new PackageApplication
+            {
+                DetectedData = new ExistingData
+                {
+                    License = new ExistingLicense { IsDetected = true, IsUsable = true, IsValid = true, Caption = "License found", Info = "License 42" },
+                    Configuration = new ExistingConfiguration { IsDetected = true, IsValid = true, Caption = "Configuration found", Info = "Site A" }
+                }
+            };
+            var wizard = new Wizard(application, "HASLICENSE=1");
+            wizard.Show(InstallWelcome);
+            wizard.Click("Next");
+            wizard.Click("Accept");
+            wizard.Click("Next");
+
+            wizard.Show(ExistingLicenseDetected);
+            Assert.Equal("License found", Caption(wizard));
+            Assert.Contains("License 42", Texts(wizard));
+            wizard.Click("Next");
+
+            wizard.Show(ExistingConfigurationaDetected);
+            Assert.Equal("Configuration found", Caption(wizard));
+            Assert.Contains("Site A", Texts(wizard));
+            wizard.Click("IgnoreExistingConfiguration");
+            wizard.Click("Next");
+
+            wizard.Show(DestinationFolder);
+            Assert.Equal("Destination Folder", Caption(wizard));
+            wizard.Click("Next");
+            wizard.Click("Next");
+            wizard.Show(ExistingDataCompleted);
+            wizard.Click("Cancel");
+
+            Assert.Equal(0, wizard.Setup.WaitForExit());
+            Assert.Equal("0", wizard.Setup["IGNORELICENSE"]);
+            Assert.Equal("1", wizard.Setup["IGNORECONFIGURATION"]);
+            Assert.Equal("0", wizard.Setup["STARTSERVICES"]);
         }
 
         [Fact]
@@ -110,7 +153,7 @@ namespace Install.Tests.Unit
 
             var wizard = new Wizard();
             wizard.Show(ModifyWelcome);
-            Assert.Equal(WizardFlow.Modify, wizard.Application.Model.WizardFlow);
+            Assert.Equal(WizardFlow.Modify, wizard.Model.WizardFlow);
             wizard.Click("Cancel");
             Assert.Equal(1602, wizard.Setup.WaitForExit());
 
@@ -176,6 +219,19 @@ namespace Install.Tests.Unit
             wizard.Click(wizard.On(() => All(dialog).OfType<Button>().Single(x => x.Text == button)));
             Wizard.WaitFor(() => wizard.On(() => !dialog.Visible));
             return texts;
+        }
+
+        /// <summary>
+        /// The step caption over the page.
+        /// </summary>
+        private static string Caption(Wizard wizard)
+        {
+            return wizard.On(() => wizard.Form.Controls.OfType<Label>().Single().Text);
+        }
+
+        private static List<string> Texts(Wizard wizard)
+        {
+            return wizard.On(() => All(wizard.Form).Select(x => x.Text).ToList());
         }
 
         private static IEnumerable<Control> All(Control control)

@@ -419,11 +419,20 @@ namespace Install.Bootstrapper
             return Packages.Where(x => x.Id == packageId).SelectMany(x => x.Features).FirstOrDefault(x => x.Id == featureId);
         }
 
+        /// <summary>
+        /// The variable's language; without it, the listed language that the UI culture is or falls under, else the
+        /// first listed.
+        /// </summary>
         private int GetLocale(string variableName)
         {
-            return Engine.NumericVariables.Contains(variableName)
-                ? (int)Engine.NumericVariables[variableName]
-                : CultureInfo.CurrentUICulture.LCID;
+            if (Engine.NumericVariables.Contains(variableName))
+                return (int)Engine.NumericVariables[variableName];
+
+            var lcids = Lcids.ToList();
+            for (var culture = CultureInfo.CurrentUICulture; culture.Name != ""; culture = culture.Parent)
+                if (lcids.Contains(culture.LCID))
+                    return culture.LCID;
+            return lcids.First();
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -242,7 +241,10 @@ namespace Install.Bootstrapper.SetupWizard
                 }
 
                 Text = _model.Caption;
-                _stepCaption.Text = _model.StepCaption ?? _model.DisplayStep;
+                _stepCaption.Text = step.ViewKind == SetupWizardStepViewKind.ExistingLicenseDetected ||
+                                    step.ViewKind == SetupWizardStepViewKind.ExistingConfigurationaDetected
+                    ? _model.StepCaption
+                    : _model.DisplayStep;
                 _help.Enabled = _model.HelpCommand.CanExecute();
                 _back.Enabled = _model.CanExecutePreviousCommand();
                 _next.Enabled = _model.CanExecuteNextCommand();
