@@ -18,9 +18,11 @@ namespace Install.Tests.Unit
             listener.Start();
             application.Model.HttpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             Assert.True(application.Model.CheckHttpPortCommand.CanExecute());
+            Assert.Equal("Port taken", application.Model["HttpPort"]);
 
             listener.Stop();
             Assert.False(application.Model.CheckHttpPortCommand.CanExecute());
+            Assert.Null(application.Model["HttpPort"]);
         }
     }
 }

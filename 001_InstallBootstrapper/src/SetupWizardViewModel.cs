@@ -35,8 +35,6 @@ namespace Install.Bootstrapper
         private readonly string _helpFileName;
         private readonly bool _isWixBundleInstalled;
 
-        private readonly bool isPortTaken = true;
-
         private bool _applyAfterPlan;
         private string _currentPackageId;
         private int _httpPort;
@@ -92,9 +90,7 @@ namespace Install.Bootstrapper
             WizardFlow = WizardFlow.Install;
             AddValidationRule(() => HttpPort, () => this, x => ValidationHelpers.IsValidPort(x.HttpPort),
                               x => "Invalid port");
-            // isPortTaken is readonly and starts true, so as written this rule never passes for
-            // any port.
-            AddValidationRule(() => HttpPort, () => this, x => !isPortTaken, x => "Port taken");
+            AddValidationRule(() => HttpPort, () => this, x => !x.CanExecuteCheckHttpPortCommand(), x => "Port taken");
 
 
 
