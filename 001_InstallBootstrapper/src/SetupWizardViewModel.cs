@@ -35,6 +35,8 @@ namespace Install.Bootstrapper
         private readonly string _helpFileName;
         private readonly bool _isWixBundleInstalled;
 
+        private bool isPortTaken { get { return CanExecuteCheckHttpPortCommand(); } }
+
         private bool _applyAfterPlan;
         private string _currentPackageId;
         private int _httpPort;
@@ -90,7 +92,7 @@ namespace Install.Bootstrapper
             WizardFlow = WizardFlow.Install;
             AddValidationRule(() => HttpPort, () => this, x => ValidationHelpers.IsValidPort(x.HttpPort),
                               x => "Invalid port");
-            AddValidationRule(() => HttpPort, () => this, x => !x.CanExecuteCheckHttpPortCommand(), x => "Port taken");
+            AddValidationRule(() => HttpPort, () => this, x => !isPortTaken, x => "Port taken");
 
 
 
