@@ -35,7 +35,7 @@ namespace Install.Bootstrapper
         private readonly string _helpFileName;
         private readonly bool _isWixBundleInstalled;
 
-        private bool isPortTaken { get { return CanExecuteCheckHttpPortCommand(); } }
+        private bool IsPortTaken { get { return CanExecuteCheckHttpPortCommand(); } }
 
         private bool _applyAfterPlan;
         private string _currentPackageId;
@@ -81,10 +81,10 @@ namespace Install.Bootstrapper
 
             _features = new BindingList<ITreeListItem>();
 
-            var chmFileName =
+            var helpFileName =
                 Path.Combine(ReflectionHelpers.GetDirectoryName(Assembly.GetExecutingAssembly()), "Help.pdf");
-            if (File.Exists(chmFileName))
-                _helpFileName = chmFileName;
+            if (File.Exists(helpFileName))
+                _helpFileName = helpFileName;
 
             ErrorCaption = SetupWizardViewModel_MessageCaption_InstallationCannotContinue;
             // Setting the flow rebuilds the step list through the WizardFlow setter. Install is
@@ -92,7 +92,7 @@ namespace Install.Bootstrapper
             WizardFlow = WizardFlow.Install;
             AddValidationRule(() => HttpPort, () => this, x => ValidationHelpers.IsValidPort(x.HttpPort),
                               x => "Invalid port");
-            AddValidationRule(() => HttpPort, () => this, x => !isPortTaken, x => "Port taken");
+            AddValidationRule(() => HttpPort, () => this, x => !IsPortTaken, x => "Port taken");
 
 
 
@@ -148,7 +148,7 @@ namespace Install.Bootstrapper
 
             // A take-over install requires existing data with a detected and valid configuration.
             // Otherwise the run ends with ERROR_INVALID_DATA before any flow is chosen.
-            if (_ba.PackageInfo.InstallMode == Csc.Infrastructure.Setup.InstallMode.TakeOver)
+            if (_ba.PackageInfo.InstallMode == InstallMode.TakeOver)
             {
                 if (_ba.ExistingData == null)
                 {
@@ -197,7 +197,7 @@ namespace Install.Bootstrapper
         /// </summary>
         protected string GetMessage(int hResult)
         {
-            return System.Runtime.InteropServices.Marshal.GetExceptionForHR(hResult).Message;
+            return Marshal.GetExceptionForHR(hResult).Message;
         }
 
         #endregion
@@ -471,7 +471,7 @@ namespace Install.Bootstrapper
             // An explicit STARTSERVICES from the bundle variables takes precedence. Without one,
             // services start only when a valid existing configuration is being kept.
             _ba.Engine.NumericVariables["STARTSERVICES"] = _ba.Variables.TryGetValue("STARTSERVICES", out var startServices) 
-                                                            ? (long)startServices :
+                                                            ? startServices :
                                                             (IsConfigurationValid && !IgnoreExistingConfiguration ? 1 : 0);
         }
 
@@ -1039,7 +1039,7 @@ namespace Install.Bootstrapper
 			var dr = DialogUtils.ShowMessageBox(
 					Caption,
 					SetupWizardViewModel_OnExecuteFilesInUse_MessageHeader,
-					$"{string.Format(SetupWizardViewModel_OnExecuteFilesInUse_MessageTextFormat, filesInUseText)}",
+					string.Format(SetupWizardViewModel_OnExecuteFilesInUse_MessageTextFormat, filesInUseText),
 					MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Exclamation);
 
 			switch (dr)
@@ -1062,9 +1062,7 @@ namespace Install.Bootstrapper
 
 		private void OnInstallProgress(object sender, InstallProgressEventArgs e)
 		{
-			// The value is clamped to 0..100. For example, -5 becomes 0 and 130 becomes 100. The
-			// branches below decide the final value.
-			_progress = e.ProgressPercentage >= 0 && e.ProgressPercentage <= 100 ? e.ProgressPercentage : 0;
+			// The value is clamped to 0..100. For example, -5 becomes 0 and 130 becomes 100.
 			if (e.ProgressPercentage < 0)
 			{
 				_progress = 0;
