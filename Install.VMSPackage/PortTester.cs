@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
 namespace Install.VMSPackage
@@ -121,32 +122,31 @@ namespace Install.VMSPackage
         /// <returns>Returns array of <see cref="MIB_TCPROW_OWNER_PID"/> structures or null</returns>
         private static MIB_TCPROW_OWNER_PID[] GetTcpTable()
         {
-            MIB_TCPROW_OWNER_PID[] tTable = null;
+            MIB_TCPROW_OWNER_PID[] tcpTable = null;
             int buffSize = 0;
             
 
-            // Address family 2 is AF_INET, so only IPv4 connections are listed; ports bound only
-            // on IPv6 are not seen.
-            UInt32 result = GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, 2, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+            // Only IPv4 connections are listed; ports bound only on IPv6 are not seen.
+            UInt32 result = GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, (int)AddressFamily.InterNetwork, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
             var buffTable = Marshal.AllocHGlobal(buffSize);
 
             try
             {
-                result = GetExtendedTcpTable(buffTable, ref buffSize, true, 2, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+                result = GetExtendedTcpTable(buffTable, ref buffSize, true, (int)AddressFamily.InterNetwork, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
                 // On any error the array stays null, which callers treat as no ports in use.
                 if (result == 0)
                 {
                     var tab = (MIB_TCPTABLE_OWNER_PID)Marshal.PtrToStructure(buffTable,
                         typeof(MIB_TCPTABLE_OWNER_PID));
                     int rowStructSize = Marshal.SizeOf(typeof(MIB_TCPROW_OWNER_PID));
-                    tTable = new MIB_TCPROW_OWNER_PID[tab.dwNumEntries];
+                    tcpTable = new MIB_TCPROW_OWNER_PID[tab.dwNumEntries];
 
                     // Rows start right after the four-byte entry count.
                     IntPtr rowPtr = (IntPtr)((long)buffTable + 4);
                     for (int i = 0; i < tab.dwNumEntries; i++)
                     {
                         var tcpRow = (MIB_TCPROW_OWNER_PID)Marshal.PtrToStructure(rowPtr, typeof(MIB_TCPROW_OWNER_PID));
-                        tTable[i] = tcpRow;
+                        tcpTable[i] = tcpRow;
                         rowPtr = (IntPtr)((long)rowPtr + rowStructSize);
                     }
                 }
@@ -159,7 +159,7 @@ namespace Install.VMSPackage
                 Marshal.FreeHGlobal(buffTable);
             }
 
-            return tTable;
+            return tcpTable;
         }
         
         /// <summary>
@@ -171,12 +171,12 @@ namespace Install.VMSPackage
             var connections = GetTcpTable();
             if (connections != null)
             {
-                foreach (var w in connections)
+                foreach (var connection in connections)
                 {
-                    if (w.LocalPort == port)
+                    if (connection.LocalPort == port)
                     
                     {
-                        pid = w.ProcessId;
+                        pid = connection.ProcessId;
 
                         return true;
                         

@@ -73,8 +73,7 @@ namespace Install.VMSPackage
             // together give the full endpoint address.
             var address = new Uri(new Uri(Constants.NetPipeRootUri), new Uri(Constants.ProgressNotificationService, UriKind.Relative));
 
-            var factory = new ChannelFactory<IProgressNotificationService>(new NetNamedPipeBinding(), new EndpointAddress(address));
-            return factory;
+            return new ChannelFactory<IProgressNotificationService>(new NetNamedPipeBinding(), new EndpointAddress(address));
         }
 
         protected override SetupWizardViewModel InitializeModel()
@@ -132,7 +131,7 @@ namespace Install.VMSPackage
             if (String.IsNullOrEmpty(path))
             {
                 // Last resort: the manufacturer folder under the target folder.
-                path = Path.Combine(GetTargetFolder(), GetManufacturer());;
+                path = Path.Combine(GetTargetFolder(), GetManufacturer());
             }
 
             return path;

@@ -21,10 +21,10 @@ namespace Install.VMSPackage
         public override void FlushValues()
         {
             _ba.Engine.StringVariables["INSTALLFOLDER"] = InstallFolder;
-            _ba.Engine.NumericVariables["INSTALLLOCALE"] = (long)InstallLocale;
-            _ba.Engine.NumericVariables["LOCALE"] = (long)Locale;
-            _ba.Engine.NumericVariables["KEEPLICENSE"] = (long)(KeepLicense ? 1 : 0);
-            _ba.Engine.NumericVariables["KEEPCONFIGURATION"] = (long)(KeepConfiguration ? 1 : 0);
+            _ba.Engine.NumericVariables["INSTALLLOCALE"] = InstallLocale;
+            _ba.Engine.NumericVariables["LOCALE"] = Locale;
+            _ba.Engine.NumericVariables["KEEPLICENSE"] = KeepLicense ? 1 : 0;
+            _ba.Engine.NumericVariables["KEEPCONFIGURATION"] = KeepConfiguration ? 1 : 0;
         }
 
         public override bool IsProductLanguagesAvailable
